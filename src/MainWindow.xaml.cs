@@ -1115,7 +1115,7 @@ namespace uMark_Video
                 }
             }
 
-            cmbScrollSpeed.IsEnabled = (w.Scroll == Watermark.ScrollDirection.None);
+            cmbScrollSpeed.IsEnabled = (w.Scroll != Watermark.ScrollDirection.None);
             foreach (ComboBoxItem item in cmbScrollSpeed.Items)
             {
                 if (item.Tag.ToString() == w.ScrollSpeed.ToString())
@@ -2026,7 +2026,7 @@ namespace uMark_Video
                         // Rebuilds the source folder under the output path. For example, prefix
                         // "C\Videos" and source "C:\Videos\Trips\a.mp4" give "Trips", so the
                         // output goes to OutputPath\Trips\.
-                        string s = Path.GetDirectoryName(item.FilePath).Replace(":", "").Replace(@"\\", "");
+                        string s = Path.GetDirectoryName(item.FilePath).Replace(":", "").Replace(@"\\", @"\");
 
                         if (CommonParentPath != "")
                         {
@@ -2054,7 +2054,7 @@ namespace uMark_Video
                 }
                 else
                 {
-                    sOutputFilename = sOutputPath + Path.GetFileNameWithoutExtension(item.FilePath) + Common.Suffix ;
+                    sOutputFilename = sOutputPath + Path.GetFileNameWithoutExtension(item.FilePath) + (Common.Suffix.ToLower() == "none" ? "" : Common.Suffix);
                 }
 
                 if (Common.OutputFormat == "Same as source")
