@@ -60,7 +60,8 @@ namespace uMark_Video
         #endregion
 
         /// <summary>
-        /// The trial date is stored encrypted under this key, derived from the constant below.
+        /// DateKey is hashed into the cipher key of the stored trial date; KeySalt is hashed with
+        /// each email into its registration key.
         /// </summary>
         private const string DateKey = "uMark-Video/WHoldParameters6";
         private const string KeySalt = "landaRen:uMark-Video:Pro";
