@@ -12,17 +12,28 @@ namespace VideoWatermarker.Tests
     public class CommonTests
     {
         private const string TestKey = "Software\\VideoWatermarkerTests";
+        private const string DateKey = "Software\\Microsoft\\WHoldParameters6";
 
         [Fact]
         public void ActivationDateIsStoredEncryptedAndDecryptsToToday()
         {
-            Common.SetActivationDate();
+            // The machine's own install date is put back afterwards, so the test gives it no new trial.
+            string Before = Common.GetRegValue(Registry.CurrentUser, DateKey, "");
+            try
+            {
+                Common.SetActivationDate();
 
-            // Read as StartupCheck reads it: the default value of the key.
-            string Stored = Common.GetRegValue(Registry.CurrentUser, "Software\\Microsoft\\WHoldParameters6", "");
-            string Decrypted = Common.Decrypt(Stored);
-            Assert.NotEqual(Decrypted, Stored);
-            Assert.Equal(DateTime.Today, DateTime.Parse(Decrypted));
+                // Read as StartupCheck reads it: the default value of the key.
+                string Stored = Common.GetRegValue(Registry.CurrentUser, DateKey, "");
+                string Decrypted = Common.Decrypt(Stored);
+                Assert.NotEqual(Decrypted, Stored);
+                Assert.Equal(DateTime.Today, DateTime.Parse(Decrypted));
+            }
+            finally
+            {
+                if (Before != "")
+                    Common.SetRegValue(Registry.CurrentUser, DateKey, "", Before);
+            }
         }
 
         [Fact]
