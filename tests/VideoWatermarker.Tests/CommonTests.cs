@@ -12,19 +12,19 @@ namespace VideoWatermarker.Tests
     public class CommonTests
     {
         private const string TestKey = "Software\\VideoWatermarkerTests";
-        private const string DateKey = "Software\\Microsoft\\WHoldParameters6";
+        private const string InstallDateKey = "Software\\Microsoft\\WHoldParameters6";
 
         [Fact]
         public void ActivationDateIsStoredEncryptedAndDecryptsToToday()
         {
             // The machine's own install date is put back afterwards, so the test gives it no new trial.
-            string Before = Common.GetRegValue(Registry.CurrentUser, DateKey, "");
+            string Before = Common.GetRegValue(Registry.CurrentUser, InstallDateKey, "");
             try
             {
                 Common.SetActivationDate();
 
                 // Read as StartupCheck reads it: the default value of the key.
-                string Stored = Common.GetRegValue(Registry.CurrentUser, DateKey, "");
+                string Stored = Common.GetRegValue(Registry.CurrentUser, InstallDateKey, "");
                 string Decrypted = Common.Decrypt(Stored);
                 Assert.NotEqual(Decrypted, Stored);
                 Assert.Equal(DateTime.Today, DateTime.Parse(Decrypted));
@@ -32,7 +32,7 @@ namespace VideoWatermarker.Tests
             finally
             {
                 if (Before != "")
-                    Common.SetRegValue(Registry.CurrentUser, DateKey, "", Before);
+                    Common.SetRegValue(Registry.CurrentUser, InstallDateKey, "", Before);
             }
         }
 
