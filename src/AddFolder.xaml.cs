@@ -46,10 +46,11 @@ namespace uMark_Video
 
             foreach (string Ext in CustomExtensions)
             {
-                // Skips the empty pieces left by doubled or trailing semicolons, e.g. "mkv;;ts;".
-                if (!string.IsNullOrEmpty(Ext))
+                // Skips the empty pieces left by doubled or trailing semicolons, e.g. "mkv;;ts;",
+                // and trims the spaces around each one, e.g. in "mkv; ts".
+                if (!string.IsNullOrWhiteSpace(Ext))
                 {
-                    Extensions += "." + Ext + ",";
+                    Extensions += "." + Ext.Trim() + ",";
                 }
             }
 

@@ -263,7 +263,8 @@ namespace uMark_Video
         /// </summary>
         private void ExtractThumbnails()
         {
-            foreach (VideoItem item in Videos)
+            // Walks a copy, because videos may be added or removed on the UI thread meanwhile.
+            foreach (VideoItem item in Videos.ToList())
             {
                 try
                 {
@@ -293,6 +294,7 @@ namespace uMark_Video
                                 {
                                 } while (!outPutReader.EndOfStream);
                             }
+                            p.Close();
 
                             // Set only after ffmpeg returns. Selecting the item before then shows
                             // no preview.
@@ -902,7 +904,6 @@ namespace uMark_Video
                 txtImage.Text = wi.Watermark.WatermarkImage;
             }
 
-            // Random position has no extra controls to fill.
             if (wi.Watermark.Position == Watermark.WatermarkPosition.Predefined)
             {
                 radPredefined.IsChecked = true;
@@ -944,6 +945,11 @@ namespace uMark_Video
                 radCustom.IsChecked = true;
                 txtTop.Text = wi.Watermark.CustomTop.ToString();
                 txtLeft.Text = wi.Watermark.CustomLeft.ToString();
+            }
+            else if (wi.Watermark.Position == Watermark.WatermarkPosition.Random)
+            {
+                radRandom.IsChecked = true;
+                txtRandomInterval.Text = wi.Watermark.RandomInterval.ToString();
             }
 
             // The slider is set while the flag is on, so its ValueChanged handler does not update
@@ -1035,6 +1041,8 @@ namespace uMark_Video
                 }
             }
 
+            // Only a custom position keeps a margin.
+            pnl.Margin = new Thickness(0);
             if (w.Position == Watermark.WatermarkPosition.Predefined)
             {
                 switch (w.Placement)
@@ -1927,7 +1935,7 @@ namespace uMark_Video
 
             StringBuilder sbFFCommand = new StringBuilder();
             CurrentVideoNum = 0;
-            foreach (VideoItem item in Videos)
+            foreach (VideoItem item in Videos.ToList())
             {
 
 
@@ -2147,7 +2155,7 @@ namespace uMark_Video
                 }
                 else if (Common.ABitrate > -1)
                 {
-                    sABitrate += " -b:a " + Common.ABitrate.ToString(System.Globalization.CultureInfo.InvariantCulture) + "k ";
+                    sABitrate = " -b:a " + Common.ABitrate.ToString(System.Globalization.CultureInfo.InvariantCulture) + "k ";
                 }
 
                 sbFFCommand.Append(sABitrate);
@@ -2193,7 +2201,19 @@ namespace uMark_Video
                 // Blocks the worker until ffmpeg exits or is killed by Cancel or by closing the
                 // window.
                 FFProcess.WaitForExit();
+                int ExitCode = FFProcess.ExitCode;
                 FFProcess.Close();
+
+                // A killed or failed ffmpeg leaves no complete output, so the source is neither
+                // replaced nor copied. Cancel ends the run quietly; a failure is reported.
+                if (ExitCode != 0)
+                {
+                    if (bwWatermark.CancellationPending)
+                    {
+                        return;
+                    }
+                    throw new Exception(string.Format("ffmpeg exited with code {0} on {1}", ExitCode, item.FilePath));
+                }
 
                 // The source file is deleted and the "_tmp" output takes its path. OutPath then
                 // points at the source path.
@@ -2223,8 +2243,9 @@ namespace uMark_Video
         }
 
         /// <summary>
-        /// Runs on the UI thread after the worker returns, whether it finished or stopped early. It
-        /// restores the Start button and opens a custom output folder through the shell.
+        /// Runs on the UI thread after the worker returns, whether it finished, stopped early or
+        /// failed. It restores the Start button, and unless the worker threw, it opens a custom
+        /// output folder through the shell.
         /// </summary>
         private void bwWatermark_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
@@ -2232,6 +2253,12 @@ namespace uMark_Video
             pnlWorkInProgress.Visibility = Visibility.Collapsed;
             btnStart.Visibility = Visibility.Visible;
             btnStart.IsEnabled = true;
+            if (e.Error != null)
+            {
+                Common.WriteLog("Error in watermarking: " + e.Error.ToString());
+                System.Windows.MessageBox.Show("Watermarking failed: " + e.Error.Message, "uMark", MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
+            }
             System.Windows.MessageBox.Show("Done", "uMark", MessageBoxButton.OK, MessageBoxImage.Asterisk);
             if (Common.OutputPath != "OriginalFolder")
             {
@@ -2416,6 +2443,7 @@ namespace uMark_Video
                                     writer.WriteElementString("FontSize", W.FontSize.ToString());
                                     writer.WriteElementString("Bold", W.Bold.ToString());
                                     writer.WriteElementString("Italic", W.Italic.ToString());
+                                    writer.WriteElementString("Underline", W.Underline.ToString());
                                     // Color.ToString gives "#AARRGGBB", which ColorConverter reads
                                     // back on load.
                                     writer.WriteElementString("TextColor", W.TextColor.ToString());
@@ -2538,6 +2566,10 @@ namespace uMark_Video
                     {
                         Watermarks[i].Italic = ParseTrueFalse(reader.ReadElementContentAsString());
                     }
+                    else if (reader.Name == "Underline")
+                    {
+                        Watermarks[i].Underline = ParseTrueFalse(reader.ReadElementContentAsString());
+                    }
                     else if (reader.Name == "TextColor")
                     {
                         Watermarks[i].TextColor = (System.Windows.Media.Color)ColorConverter.ConvertFromString(reader.ReadElementContentAsString());
@@ -2585,6 +2617,7 @@ namespace uMark_Video
 
                 }
             }
+            reader.Close();
             // Each loaded watermark gets its list item and preview panel through the same path as
             // a newly added one.
             foreach (Watermark w in Watermarks)

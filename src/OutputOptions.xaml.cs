@@ -373,6 +373,7 @@ namespace uMark_Video
             {
                 txtPath.Text = fbd.SelectedPath;
             }
+            fbd.Dispose();
         }
 
         /// <summary>
