@@ -2651,7 +2651,7 @@ namespace uMark_Video
             return filename;
         }
 
-        private void mnuAddTest_Click(object sender, RoutedEventArgs e)
+        private void mnuAddText_Click(object sender, RoutedEventArgs e)
         {
             AddTextWatermark();
         }
