@@ -551,8 +551,8 @@ namespace uMark_Video
         private void btnAddFolder_Click(object sender, RoutedEventArgs e)
         {
             AddFolder af = new AddFolder();
-            bool? Retry = af.ShowDialog();
-            if (Retry == true)
+            bool? Result = af.ShowDialog();
+            if (Result == true)
             {
                 // An empty Extensions string splits into one empty entry. That entry matches only
                 // files with no extension.
@@ -1533,10 +1533,10 @@ namespace uMark_Video
 
                 //Show video output settings
                 OutputOptions OutputOptions = new OutputOptions();
-                bool? OutputRetry = OutputOptions.ShowDialog();
+                bool? OutputResult = OutputOptions.ShowDialog();
 
                 // Only an explicit false result goes back without starting.
-                if (OutputRetry.HasValue && !OutputRetry.Value)
+                if (OutputResult.HasValue && !OutputResult.Value)
                 {
                     //go back
                     return;
@@ -2408,8 +2408,8 @@ namespace uMark_Video
             if (Common.ProgramMode == Common.Mode.Pro)
             {
                 SaveWatermark SaveWatermark = new SaveWatermark();
-                bool? Retry = SaveWatermark.ShowDialog();
-                if (Retry == true)
+                bool? Result = SaveWatermark.ShowDialog();
+                if (Result == true)
                 {
                     if (!string.IsNullOrEmpty(SaveWatermark.SettingsName))
                     {
@@ -2504,8 +2504,8 @@ namespace uMark_Video
             if (Common.ProgramMode == Common.Mode.Pro)
             {
                 SavedWatermarks SavedWatermarks = new SavedWatermarks();
-                bool? Retry = SavedWatermarks.ShowDialog();
-                if (Retry == true)
+                bool? Result = SavedWatermarks.ShowDialog();
+                if (Result == true)
                 {
                     LoadSavedWatermark(SavedWatermarks.SettingsToLoad);
                 }
