@@ -1645,19 +1645,19 @@ namespace uMark_Video
                         {
                             // The point size is unused. Only the name, bold and italic feed the
                             // font file lookup.
-                            font = new System.Drawing.Font(W.FontName, (float)10, (System.Drawing.FontStyle.Bold | System.Drawing.FontStyle.Italic));
+                            font = new System.Drawing.Font(W.FontName, 10, (System.Drawing.FontStyle.Bold | System.Drawing.FontStyle.Italic));
                         }
                         else if (W.Bold && !W.Italic)
                         {
-                            font = new System.Drawing.Font(W.FontName, (float)10, System.Drawing.FontStyle.Bold);
+                            font = new System.Drawing.Font(W.FontName, 10, System.Drawing.FontStyle.Bold);
                         }
                         else if (!W.Bold && W.Italic)
                         {
-                            font = new System.Drawing.Font(W.FontName, (float)10, System.Drawing.FontStyle.Italic);
+                            font = new System.Drawing.Font(W.FontName, 10, System.Drawing.FontStyle.Italic);
                         }
                         else
                         {
-                            font = new System.Drawing.Font(W.FontName, (float)10);
+                            font = new System.Drawing.Font(W.FontName, 10);
                         }
 
                         string fontfile = GetSystemFontFileName(font);
@@ -2100,7 +2100,7 @@ namespace uMark_Video
                 }
 
                 //Open the filter command
-                sbFFCommand.Append(string.Format(@" -filter_complex """, dOrgVBitrate.ToString(System.Globalization.CultureInfo.InvariantCulture)));
+                sbFFCommand.Append(@" -filter_complex """);
                 //Append alpha command if exists
                 if (ImageWatermarkCount > 0)
                 {
